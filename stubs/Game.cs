@@ -18,12 +18,13 @@ using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
-/// <summary>What the game's scene sets up when it starts; the stand-in's hook for whoever starts it.</summary>
+/// <summary>A fresh start of the game, with the hosts' state of a new process; the hook for whoever starts it.</summary>
 public static class GameBoot
 {
     public static void Start(string dataPath, ulong steamId = 76561198000000001, string nickName = "Host")
     {
         Engine.Reset();
+        MenuAPI.LobbyBuilders.Clear();
         Application.persistentDataPath = dataPath;
         LocalizationSettings.SelectedLocale = null;
         SteamClient.Init(steamId);

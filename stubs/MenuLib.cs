@@ -10,7 +10,7 @@ namespace MenuLib
 {
     public static class MenuAPI
     {
-        static readonly List<Action<Transform>> LobbyBuilders = new();
+        internal static readonly List<Action<Transform>> LobbyBuilders = new();
 
         public static void AddElementToLobbyMenu(Action<Transform> builder) => LobbyBuilders.Add(builder);
 

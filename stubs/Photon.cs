@@ -23,15 +23,30 @@ namespace Photon.Realtime
         public string UserId { get; }
         public bool IsInactive { get; set; }
         public bool IsLocal => this == Pun.PhotonNetwork.LocalPlayer;
-        public Hashtable CustomProperties { get; } = new();
+        readonly Hashtable _properties = new();
+        readonly List<(float at, Hashtable properties)> _sent = new();
 
-        /// <summary>Merges the properties; a null value removes its key. False without a connection.</summary>
+        /// <summary>The properties, with each change merged once it arrives; a null value removes its key.</summary>
+        public Hashtable CustomProperties
+        {
+            get
+            {
+                foreach (var change in _sent.Where(c => c.at <= Time.unscaledTime).ToList())
+                {
+                    _sent.Remove(change);
+                    foreach (var (key, value) in change.properties)
+                        if (value is null) _properties.Remove(key);
+                        else _properties[key] = value;
+                }
+                return _properties;
+            }
+        }
+
+        /// <summary>Sends the change, which arrives after the network's latency. False without a connection.</summary>
         public bool SetCustomProperties(Hashtable propertiesToSet)
         {
             if (!Pun.PhotonNetwork.Connected) return false;
-            foreach (var (key, value) in propertiesToSet)
-                if (value is null) CustomProperties.Remove(key);
-                else CustomProperties[key] = value;
+            _sent.Add((Time.unscaledTime + Pun.PhotonNetwork.Latency, propertiesToSet));
             return true;
         }
     }
@@ -70,6 +85,8 @@ namespace Photon.Pun
     {
         /// <summary>The network hook: false cuts the connection.</summary>
         public static bool Connected = true;
+        /// <summary>The network hook: seconds before a property change arrives.</summary>
+        public static float Latency;
         public static LoadBalancingClient NetworkingClient { get; private set; } = new();
         public static Player LocalPlayer { get; private set; }
         public static Room CurrentRoom { get; private set; }
@@ -85,6 +102,7 @@ namespace Photon.Pun
         public static void Reset(string nickName, string userId)
         {
             Connected = true;
+            Latency = 0f;
             NetworkingClient = new LoadBalancingClient();
             LocalPlayer = new Player(nickName, userId);
             CurrentRoom = null;
