@@ -11,19 +11,19 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
+    public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; } = GUID;
-        public string Name { get; } = Name;
-        public string Version { get; } = Version;
+        public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name) = (GUID, Name);
+        public string GUID { get; }
+        public string Name { get; }
     }
 
+    /// <summary>The loader stand-in has every dependency already loaded, so it reads none.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags) : Attribute
+    public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; } = DependencyGUID;
-        public DependencyFlags Flags { get; } = Flags;
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -54,10 +54,9 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigEntry<T>(T value, string description)
+    public sealed class ConfigEntry<T>(T value)
     {
         public T Value { get; set; } = value;
-        public string Description { get; } = description;
     }
 
     public sealed class ConfigFile
@@ -67,7 +66,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
             if (!_entries.TryGetValue((section, key), out var entry))
-                _entries[(section, key)] = entry = new ConfigEntry<T>(defaultValue, description);
+                _entries[(section, key)] = entry = new ConfigEntry<T>(defaultValue);
             return (ConfigEntry<T>)entry;
         }
     }

@@ -68,6 +68,11 @@ public static class SemiFunc
             page.hostBackups = _saveFileBackups;
             return;
         }
+        HostGame(_saveFileName, _saveFileBackups);
+    }
+
+    internal static void HostGame(string _saveFileName, List<string> _saveFileBackups)
+    {
         StartRun(_saveFileName, _saveFileBackups);
         if (!PhotonNetwork.CreateRoom(Guid.NewGuid().ToString("N"), GameManager.instance.maxPlayers,
                 DataDirector.instance.networkRegion)) return;

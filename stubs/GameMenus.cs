@@ -159,9 +159,8 @@ public class MenuPagePassword : MenuPage
     /// <summary>Hosts with the password typed, or with none when it is empty.</summary>
     public void ConfirmButton()
     {
-        DataDirector.instance.networkPassword = "";
-        SemiFunc.MenuActionHostGame(hostSave, hostBackups);
         DataDirector.instance.networkPassword = passwordInput.textCurrent;
+        SemiFunc.HostGame(hostSave, hostBackups);
     }
 }
 
