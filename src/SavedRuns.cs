@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using UnityEngine;
 
 namespace QuaneLia;
 
@@ -13,7 +12,7 @@ internal static class SavedRuns
     private static string? _markedSave;
     private static object? _markedRun;
 
-    internal static string Root => Path.Combine(Application.persistentDataPath, "saves");
+    internal static string Root => StatsManager.SavesFolder;
 
     internal static string Current => StatsManager.instance ? StatsManager.instance.saveFileCurrent : null;
 

@@ -130,7 +130,8 @@ public class StatsManager : MonoBehaviour
     void Awake() => instance = this;
 
     public static string SavesFolder => Path.Combine(Application.persistentDataPath, "saves");
-    public static string SaveFile(string id, string file = "run.json") => Path.Combine(SavesFolder, id, file);
+    public static string SaveFolder(string id) => Path.Combine(SavesFolder, id);
+    public static string SaveFile(string id, string file = "run.json") => Path.Combine(SaveFolder(id), file);
 
     public void ResetRun()
     {
@@ -153,7 +154,7 @@ public class StatsManager : MonoBehaviour
     /// <summary>Writes the run, keeping the previous file as the backup.</summary>
     public void SaveGame(string _fileName)
     {
-        Directory.CreateDirectory(Path.Combine(SavesFolder, _fileName));
+        Directory.CreateDirectory(SaveFolder(_fileName));
         if (File.Exists(SaveFile(_fileName))) File.Copy(SaveFile(_fileName), SaveFile(_fileName, "backup.json"), true);
         File.WriteAllText(SaveFile(_fileName),
             JsonSerializer.Serialize(new SaveData(RunManager.instance.levelsCompleted, playerHealth)));
@@ -181,7 +182,7 @@ public class StatsManager : MonoBehaviour
     public void SaveFileDelete(string _saveFileName)
     {
         if (string.IsNullOrEmpty(_saveFileName)) return;
-        if (Directory.Exists(Path.Combine(SavesFolder, _saveFileName))) Directory.Delete(Path.Combine(SavesFolder, _saveFileName), true);
+        if (Directory.Exists(SaveFolder(_saveFileName))) Directory.Delete(SaveFolder(_saveFileName), true);
         if (saveFileCurrent == _saveFileName) saveFileCurrent = null;
     }
 

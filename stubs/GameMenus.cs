@@ -226,8 +226,7 @@ public class MenuPageSaves : MenuPage
 
     public void OnRenameGame()
     {
-        Directory.Move(Path.GetDirectoryName(StatsManager.SaveFile(currentSaveFileName)),
-            Path.Combine(StatsManager.SavesFolder, renameText));
+        Directory.Move(StatsManager.SaveFolder(currentSaveFileName), StatsManager.SaveFolder(renameText));
         Start();
     }
 

@@ -57,7 +57,7 @@ public abstract class GameTest : IDisposable
     /// <summary>Writes a save to disk as the game does.</summary>
     protected static void Save(string id, int levelsCompleted)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(StatsManager.SaveFile(id)));
+        Directory.CreateDirectory(StatsManager.SaveFolder(id));
         File.WriteAllText(StatsManager.SaveFile(id), $"{{\"levelsCompleted\":{levelsCompleted},\"playerHealth\":{{}}}}");
     }
 
