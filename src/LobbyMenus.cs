@@ -1,16 +1,11 @@
-using System.Reflection;
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using MenuLib;
-using MenuLib.MonoBehaviors;
 using Photon.Pun;
-using Steamworks;
-using Steamworks.Data;
 using UnityEngine;
-using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
-using UnityEngine.SceneManagement;
 
 namespace QuaneLia;
 

@@ -1,7 +1,5 @@
 using System;
-using System.Collections;
 using HarmonyLib;
-using MenuLib;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -8,6 +8,7 @@ using MenuLib.MonoBehaviors;
 using Photon.Pun;
 using Photon.Realtime;
 using Steamworks;
+using Steamworks.Data;
 using TMPro;
 using UnityEngine;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
 
 namespace QuaneLia;
