@@ -151,9 +151,9 @@ internal sealed class LobbyReadyRow : MonoBehaviour
         rect.localEulerAngles = new(0f, 0f, Mathf.Atan2(end.y - start.y, end.x - start.x) * Mathf.Rad2Deg);
     }
 
-    private static readonly System.Func<MenuPage, bool> CanInteract = AccessTools.MethodDelegate<Func<MenuPage, bool>>(
+    private static readonly Func<MenuPage, bool> CanInteract = AccessTools.MethodDelegate<Func<MenuPage, bool>>(
         AccessTools.PropertyGetter(typeof(MenuPage), "isInteractable"));
-    private static readonly System.Func<MenuElementHover, bool> IsHovering =
+    private static readonly Func<MenuElementHover, bool> IsHovering =
         AccessTools.MethodDelegate<Func<MenuElementHover, bool>>(
             AccessTools.PropertyGetter(typeof(MenuElementHover), "isHovering"));
     private static readonly AccessTools.FieldRef<MenuManager, bool> SelectionChanged =

@@ -207,7 +207,7 @@ static class LobbyRecreation
         Plugin.Notice("Lobby recreation failed", message);
     }
 
-    [HarmonyPatch(typeof(MenuLib.MonoBehaviors.REPOToggle), nameof(MenuLib.MonoBehaviors.REPOToggle.SetState))]
+    [HarmonyPatch(typeof(REPOToggle), nameof(REPOToggle.SetState))]
     static class IgnoreDestroyedToggleRefresh
     {
         // Ignore refreshes of a destroyed toggle that carry no callback.
@@ -250,7 +250,7 @@ static class LobbyRecreation
         static bool Prefix()
         {
             // Without an owned lobby on the lobby menu, the game's own invite action runs.
-            if (!LobbyRecreation.TryGetOwnedLobby(out var lobby)) return true;
+            if (!TryGetOwnedLobby(out var lobby)) return true;
             // During a recreation the invite button does nothing.
             if (Busy) return false;
 
@@ -295,7 +295,7 @@ static class LobbyRecreation
                     // still owned and no recreation runs.
                     button.onClick = delegate
                     {
-                        if (!LobbyRecreation.TryGetOwnedLobby(out var current) ||
+                        if (!TryGetOwnedLobby(out var current) ||
                             current.Id != lobby.Id || Busy) return;
 
                         string result = current.InviteFriend(friend.Id) ? LobbyMenus.Text("Invited", "Приглашён") : LobbyMenus.Text("Invite failed", "Ошибка приглашения");
