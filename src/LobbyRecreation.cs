@@ -56,14 +56,14 @@ static class LobbyRecreation
         lobby = default;
         if (!SteamClient.IsValid || !SteamLobbyManager.instance || !PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient)
             return false;
-        lobby = SteamLobby.Invoke(SteamLobbyManager.instance);
+        lobby = SteamLobby(SteamLobbyManager.instance);
         return lobby.Id.IsValid && lobby.IsOwnedBy(SteamClient.SteamId);
     }
 
     internal static void Begin(MenuPageLobby page)
     {
         // Only one recreation runs at a time, and none starts while the run manager is restarting.
-        if (Busy || !page || !TryGetOwnedLobby(out Lobby lobby) || Restarting.Invoke(RunManager.instance)) return;
+        if (Busy || !page || !TryGetOwnedLobby(out Lobby lobby) || Restarting(RunManager.instance)) return;
 
         // Tracking first means guests remembered from an older lobby are cleared before this
         // lobby's members are added.
@@ -80,14 +80,14 @@ static class LobbyRecreation
 
         // Every setting is read here, before the leave in Recreate, and is kept in the snapshot.
         string saveId = SavedRuns.Current;
-        string region = Region.Invoke(DataDirector.instance);
+        string region = Region(DataDirector.instance);
         _pending = new Snapshot
         {
             LobbyId = lobby.Id,
             SaveId = saveId,
             Saved = SavedRuns.Exists(saveId),
             Region = string.IsNullOrEmpty(region) ? PhotonNetwork.CloudRegion : region,
-            Password = Password.Invoke(DataDirector.instance) ?? "",
+            Password = Password(DataDirector.instance) ?? "",
             MaxPlayers = PhotonNetwork.CurrentRoom.MaxPlayers,
             Guests = Guests.ToArray()
         };
@@ -175,8 +175,8 @@ static class LobbyRecreation
         try
         {
             // The stored region, password and limit are written before the host call.
-            Region.Invoke(DataDirector.instance) = snapshot.Region;
-            Password.Invoke(DataDirector.instance) = snapshot.Password;
+            Region(DataDirector.instance) = snapshot.Region;
+            Password(DataDirector.instance) = snapshot.Password;
             GameManager.instance.SetMaxPlayers(snapshot.MaxPlayers);
             SemiFunc.MainMenuSetMultiplayer();
             MenuManager.instance.PageCloseAll();
@@ -228,7 +228,7 @@ static class LobbyRecreation
         static void Postfix(MenuPagePassword __instance)
         {
             // This acts only while a recreation is hosting and no new Steam lobby exists yet.
-            if (_pending is { Hosting: true } snapshot && !SteamLobby.Invoke(SteamLobbyManager.instance).Id.IsValid)
+            if (_pending is { Hosting: true } snapshot && !SteamLobby(SteamLobbyManager.instance).Id.IsValid)
                 Plugin.Instance.StartCoroutine(ConfirmExistingPassword(__instance, snapshot));
         }
 
@@ -238,8 +238,8 @@ static class LobbyRecreation
             yield return null;
             // Conditions are checked again after the frame, since the page, the recreation or the
             // lobby may have changed.
-            if (!page || _pending != snapshot || SteamLobby.Invoke(SteamLobbyManager.instance).Id.IsValid) yield break;
-            PasswordInput.Invoke(page.passwordInput) = snapshot.Password;
+            if (!page || _pending != snapshot || SteamLobby(SteamLobbyManager.instance).Id.IsValid) yield break;
+            PasswordInput(page.passwordInput) = snapshot.Password;
             page.ConfirmButton();
         }
     }

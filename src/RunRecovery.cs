@@ -159,7 +159,7 @@ static class RunRecovery
         // Records a team wipe before the level changes.
         static void Prefix(RunManager __instance, bool _levelFailed, bool ___restarting)
         {
-            if (_levelFailed && !___restarting && AllDead.Invoke(__instance) &&
+            if (_levelFailed && !___restarting && AllDead(__instance) &&
                 SavedRuns.CanSave && SemiFunc.IsMasterClientOrSingleplayer() &&
                 IsRunLevel(__instance, __instance.levelCurrent) && Plugin.Instance.KeepSaveOnWipe.Value)
                 MarkWipe(__instance);
@@ -181,7 +181,7 @@ static class RunRecovery
             if (!run || !SavedRuns.CanSave || !Plugin.Instance.KeepSaveOnWipe.Value) return true;
 
             // Leaving after a team wipe on a run level records the wipe and keeps the save.
-            if (_leaveGame && AllDead.Invoke(run) && IsRunLevel(run, run.levelCurrent))
+            if (_leaveGame && AllDead(run) && IsRunLevel(run, run.levelCurrent))
             {
                 MarkWipe(run);
                 return false;
