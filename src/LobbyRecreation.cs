@@ -281,8 +281,7 @@ static class LobbyRecreation
             {
                 popup.AddElementToScrollView(parent =>
                 {
-                    string baseLabel = friend.Name;
-                    var button = MenuAPI.CreateREPOButton(baseLabel, delegate {}, parent);
+                    var button = MenuAPI.CreateREPOButton(friend.Name, delegate {}, parent);
                     button.rectTransform.sizeDelta = FriendRowSize;
                     button.overrideButtonSize = FriendRowSize;
                     button.labelTMP.enableAutoSizing = false;
