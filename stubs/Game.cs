@@ -56,7 +56,7 @@ public static class SemiFunc
     public static List<PlayerAvatar> PlayerGetList() => Object.FindObjectsOfType<PlayerAvatar>().ToList();
     public static string PlayerGetSteamID(PlayerAvatar _player) => _player.steamID;
     public static bool InputUIClick() => MenuManager.instance && MenuManager.instance.clickThisFrame;
-    public static void OnLevelGenDone() => LevelGenerator.Instance.Generated = true;
+    public static void OnLevelGenDone() { }
 
     /// <summary>Hosts after the password page while a password is set.</summary>
     public static void MenuActionHostGame(string _saveFileName, List<string> _saveFileBackups)
@@ -316,7 +316,6 @@ public class LevelGenerator : MonoBehaviour
 {
     public static LevelGenerator Instance;
     public Level Level;
-    public bool Generated;
     void Awake() => Instance = this;
 
     void Start()
