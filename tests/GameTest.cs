@@ -61,12 +61,18 @@ public abstract class GameTest : IDisposable
         File.WriteAllText(StatsManager.SaveFile(id), $"{{\"levelsCompleted\":{levelsCompleted},\"playerHealth\":{{}}}}");
     }
 
-    /// <summary>Picks the save in the lobby's "Change Save" picker.</summary>
-    protected static MenuPageSaves Pick(string id)
+    /// <summary>Opens the lobby's "Change Save" picker.</summary>
+    protected static MenuPageSaves OpenPicker()
     {
         Button("Change Save").Click();
         Engine.Frame();
-        var picker = Find<MenuPageSaves>();
+        return Find<MenuPageSaves>();
+    }
+
+    /// <summary>Picks the save in the lobby's "Change Save" picker.</summary>
+    protected static MenuPageSaves Pick(string id)
+    {
+        var picker = OpenPicker();
         picker.SelectSave(id);
         picker.OnLoadGame();
         return picker;
@@ -80,6 +86,13 @@ public abstract class GameTest : IDisposable
         Pick(id);
         MenuPageLobby.instance.ButtonStart();
         Engine.Frame();
+    }
+
+    /// <summary>Recreates the lobby and waits for it to open.</summary>
+    protected static void Recreate()
+    {
+        Button("Recreate Lobby").Click();
+        Engine.Frame(5);
     }
 
     /// <summary>Every player dies; the game moves on the next frame.</summary>

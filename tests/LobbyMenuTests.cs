@@ -67,9 +67,7 @@ public class LobbyMenuTests : GameTest
         Host();
         var lobby = MenuPageLobby.instance;
 
-        Button("Change Save").Click();
-        Engine.Frame();
-        var picker = Find<MenuPageSaves>();
+        var picker = OpenPicker();
         Assert.Equal("Multiplayer Mode", picker.gameModeHeader.text);
         Assert.False(lobby.gameObject.activeSelf);
         picker.OnGoBack();

@@ -17,7 +17,7 @@ public class RecoveryTests : GameTest
         Play("wipe-a", 2);
         Wipe();
         Assert.True(SemiFunc.RunIsArena());
-        Assert.Equal(new[] { "2", "Level - Factory" }, File.ReadAllLines(Path.Combine(SavedRuns.Root, "wipe-a", "quanelia-retry.txt")));
+        Assert.Equal(new[] { "2", "Level - Factory" }, File.ReadAllLines(StatsManager.SaveFile("wipe-a", "quanelia-retry.txt")));
         Assert.True(File.Exists(StatsManager.SaveFile("wipe-a")));
 
         SetConfig("KeepSaveOnWipe", false);
@@ -86,9 +86,7 @@ public class RecoveryTests : GameTest
     public void ANewRunIsSavedWhenItsFirstLevelIsGenerated()
     {
         Host();
-        Button("Change Save").Click();
-        Engine.Frame();
-        Find<MenuPageSaves>().OnNewGame();
+        OpenPicker().OnNewGame();
         Assert.False(SavedRuns.Exists(SavedRuns.Current));
         MenuPageLobby.instance.ButtonStart();
         Engine.Frame();
@@ -101,8 +99,7 @@ public class RecoveryTests : GameTest
         Save("keep-a", 1);
         Host();
         Pick("keep-a");
-        Button("Recreate Lobby").Click();
-        Engine.Frame(5);
+        Recreate();
         Assert.False(File.Exists(Backup("keep-a")));
         MenuPageLobby.instance.ButtonStart();
         Engine.Frame();
@@ -122,7 +119,7 @@ public class RecoveryTests : GameTest
         SetConfig("OneHealthOnRetry", oneHealth);
         var id = "rule-" + Guid.NewGuid().ToString("N");
         Save(id, 3);
-        File.WriteAllText(Path.Combine(SavedRuns.Root, id, "quanelia-retry.txt"), retry);
+        File.WriteAllText(StatsManager.SaveFile(id, "quanelia-retry.txt"), retry);
         Host();
         Pick(id);
         MenuPageLobby.instance.ButtonStart();

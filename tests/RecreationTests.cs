@@ -12,12 +12,6 @@ public class RecreationTests : GameTest
 {
     static readonly SteamId Ann = 76561198000000011, Bob = 76561198000000012, Cid = 76561198000000013;
 
-    static void Recreate()
-    {
-        Button("Recreate Lobby").Click();
-        Engine.Frame(5);
-    }
-
     [Fact]
     public void RecreatingKeepsSaveAndSettingsAndInvitesTheGuests()
     {
